@@ -31,6 +31,7 @@ namespace Smis.Server.Service
         public void Assemble()
         {
             if (dataAccessor == null) throw new SmisException("数据库访问者没有初始化!", "SmisServer.ReflectMapping");
+            bcList.Clear();
             // A DBNull in any column makes the string cast throw, aborting the load with the list
             // partly filled.
             DataTable table = dataAccessor.GetDataTable("DP_FSYSB", "", "");

@@ -105,6 +105,7 @@ namespace Smis.Server.Service
         //资源释放
         public void Shutdown()
         {
+            messageServer.Stop();
         }
 
         //消息服务

@@ -40,8 +40,8 @@ namespace Smis.Server.Service
             }
         }
         /// <summary>
-        /// Runs on its own thread. Any normal return reports 0, whatever value WfExecute returns;
-        /// an exception reports -1.
+        /// Runs on its own thread. A normal return reports the value WfExecute returns; an exception
+        /// reports -1.
         /// </summary>
         private void startTask(object obj)
         {
@@ -49,7 +49,7 @@ namespace Smis.Server.Service
             try
             {
                 int result = to.taskExecuter.WfExecute(to.task);
-                Srv.ReportResult(0, to.task);
+                Srv.ReportResult(result, to.task);
             }
             catch (Exception)
             {
