@@ -59,7 +59,7 @@ namespace Smis.MessageService
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    lineListener(line);
+                    if (lineListener != null) lineListener(line);
                 }
             }
             catch (IOException)
