@@ -189,9 +189,15 @@ namespace Smis.Server.Service
                 {
                     // A key or value that is not a string throws InvalidCastException out of this
                     // method.
+                    // A resource the session held before this call stays held on rollback.
+                    bool held = false;
+                    foreach (ResourceEntry r in lockedList)
+                    {
+                        if (r.ResourceType == ((string)e.Key ?? "<General>") && r.ResourceId == (string)e.Value && r.SessionId == (sId ?? "<Server>")) held = true;
+                    }
                     ret = internalLock(sId, uId, (string)e.Key, (string)e.Value);
-                    if (ret) alocs.Add(e);
-                    else break;
+                    if (ret && !held) alocs.Add(e);
+                    else if (!ret) break;
                 }
                 if (!ret)
                 {
@@ -276,17 +282,19 @@ namespace Smis.Server.Service
         /// </summary>
         public IList<string> Keys
         {
-            // Builds a snapshot without taking the lock, so enumerating while another thread locks
-            // can throw.
+            // Builds a snapshot under the same lock as Lock and Release.
             get
             {
-                List<string> ret = new List<string>();
-                foreach (ResourceEntry e in lockedList)
+                lock (this)
                 {
-                    string t = e.ResourceType + "." + e.ResourceId;
-                    ret.Add(t);
+                    List<string> ret = new List<string>();
+                    foreach (ResourceEntry e in lockedList)
+                    {
+                        string t = e.ResourceType + "." + e.ResourceId;
+                        ret.Add(t);
+                    }
+                    return ret;
                 }
-                return ret;
             }
         }
     }

@@ -11,8 +11,7 @@ namespace Smis.Server.Service
         #region IWfTaskExecuter 成员
 
         /// <summary>
-        /// Any failure while resolving or loading the component is swallowed, so no result is
-        /// reported for that task.
+        /// Any failure while resolving or loading the component reports -1 for that task.
         /// </summary>
         public void WfExecute(string processName,TaskInfo task)
         {
@@ -26,7 +25,7 @@ namespace Smis.Server.Service
                 Type classType = assembly.GetType(className);
                 Type[] paraTypes = Type.EmptyTypes;
                 // The mapped class needs a public parameterless constructor; otherwise cons is
-                // null and Invoke throws into the catch above.
+                // null and Invoke throws into the catch below.
                 ConstructorInfo cons = classType.GetConstructor(paraTypes);
                 IWfTask taskExecuter = (IWfTask)cons.Invoke(null);
 
@@ -37,6 +36,7 @@ namespace Smis.Server.Service
             }
             catch (Exception)
             {
+                Srv.ReportResult(-1, task);
             }
         }
         /// <summary>

@@ -87,14 +87,17 @@ namespace Smis.Server.Tests
         {
             ResourceManager manager = Srv.ResMgr;
             Assert.True(manager.Lock("s1", "u1", "T", "c"));
+            Assert.True(manager.Lock("s2", "u2", "T", "mine"));
             try
             {
-                Assert.False(manager.Lock("s2", "u2", manager.CreateList("T", "free", "T", "c")));
+                Assert.False(manager.Lock("s2", "u2", manager.CreateList("T", "mine", "T", "free", "T", "c")));
                 Assert.DoesNotContain("T.free", manager.Keys);
+                Assert.Contains("T.mine", manager.Keys);
             }
             finally
             {
                 manager.Release("s1", "T", "c");
+                manager.Release("s2", "T", "mine");
             }
         }
 
@@ -141,21 +144,21 @@ namespace Smis.Server.Tests
         public void StartedTaskReportsItsResult()
         {
             Srv.addWTT((int result, TaskInfo task) => ServerFixture.Add(fixture.Events, "WTT " + task.TaskId + " " + result));
-            ServerFixture.Sql("INSERT INTO DP_FSYSB VALUES ('TW1', 'Execute', 'd', 'Smis.Server.Tests', 'Smis.Server.Tests.AnswerTask'), ('TW2', 'Execute', 'd', 'Smis.Server.Tests', 'Smis.Server.Tests.FailingTask')");
+            ServerFixture.Sql("INSERT INTO DP_FSYSB VALUES ('TW1', 'Execute', 'd', 'Smis.Server.Tests', 'Smis.Server.Tests.AnswerTask'), ('TW2', 'Execute', 'd', 'Smis.Server.Tests', 'Smis.Server.Tests.FailingTask'), ('TW3', 'Execute', 'd', 'Smis.Server.Tests', 'Smis.Server.Tests.NoSuchTask')");
             try
             {
                 Srv.RefMapping.Assemble();
                 Assert.True(Srv.SendCommand(new TaskInfo("TW1", "w1"), WorkFlowCommandType.Start));
                 Assert.True(ServerFixture.WaitFor(fixture.Events, "WTT w1 42"));
 
-                Srv.SendCommand(new TaskInfo("TW-none", "w3"), WorkFlowCommandType.Start);
+                Srv.SendCommand(new TaskInfo("TW3", "w3"), WorkFlowCommandType.Start);
+                Assert.True(ServerFixture.WaitFor(fixture.Events, "WTT w3 -1"));
                 Srv.SendCommand(new TaskInfo("TW2", "w2"), WorkFlowCommandType.Start);
                 Assert.True(ServerFixture.WaitFor(fixture.Events, "WTT w2 -1"));
-                Assert.DoesNotContain(fixture.Events, (string e) => e.StartsWith("WTT w3 "));
             }
             finally
             {
-                ServerFixture.Sql("DELETE FROM DP_FSYSB WHERE BCID IN ('TW1', 'TW2')");
+                ServerFixture.Sql("DELETE FROM DP_FSYSB WHERE BCID IN ('TW1', 'TW2', 'TW3')");
             }
         }
 
