@@ -269,8 +269,7 @@ namespace Smis.Server.Service
             {
                 try
                 {
-                    DictionaryEntry entry = new DictionaryEntry(res[i - 1], res[i]);
-                    ret.Add(entry);
+                    ret.Add(new DictionaryEntry(res[i - 1], res[i]));
                 }
                 catch { break; }
             }
@@ -290,8 +289,7 @@ namespace Smis.Server.Service
                     List<string> ret = new List<string>();
                     foreach (ResourceEntry e in lockedList)
                     {
-                        string t = e.ResourceType + "." + e.ResourceId;
-                        ret.Add(t);
+                        ret.Add(e.ResourceType + "." + e.ResourceId);
                     }
                     return ret;
                 }

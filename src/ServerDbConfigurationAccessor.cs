@@ -24,8 +24,7 @@ namespace Smis.Server.Service
         public SortedList<string, string> LoadConfiguration(string zmlm)
         {
             SortedList<string, string> conf = new SortedList<string, string>();
-            string zmlm_ids = zmlm;
-            string[] zmlm_id_split = zmlm_ids.Split(',');
+            string[] zmlm_id_split = zmlm.Split(',');
             DataTable table = dataAccessor.GetDataTable("B_CZCS", "", "PK");
             for (int i = 0; i < zmlm_id_split.Length; i++)
             {

@@ -23,10 +23,9 @@ namespace Smis.Server.Service
                 string className = mapinfo.className;
                 Assembly assembly = Assembly.Load(fileName);
                 Type classType = assembly.GetType(className);
-                Type[] paraTypes = Type.EmptyTypes;
                 // The mapped class needs a public parameterless constructor; otherwise cons is
                 // null and Invoke throws into the catch below.
-                ConstructorInfo cons = classType.GetConstructor(paraTypes);
+                ConstructorInfo cons = classType.GetConstructor(Type.EmptyTypes);
                 IWfTask taskExecuter = (IWfTask)cons.Invoke(null);
 
                 //启动任务启动线程
