@@ -104,13 +104,13 @@ namespace Smis.Server.Service
                 return true;
             }
             //对象不在列表中，可以锁定
-            ResourceEntry e2 = new ResourceEntry();
-            e2.OccupyStTime = dt;
-            e2.ResourceId = rId;
-            e2.ResourceType = rType;
-            e2.SessionId = sId;
-            e2.UserId = uId;
-            lockedList.Add(e2);
+            ResourceEntry newEntry = new ResourceEntry();
+            newEntry.OccupyStTime = dt;
+            newEntry.ResourceId = rId;
+            newEntry.ResourceType = rType;
+            newEntry.SessionId = sId;
+            newEntry.UserId = uId;
+            lockedList.Add(newEntry);
 
             return true;
         }

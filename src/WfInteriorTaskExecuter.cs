@@ -60,10 +60,10 @@ namespace Smis.Server.Service
         {
             public IWfTask taskExecuter;
             public TaskInfo task;
-            public TaskObject(TaskInfo task, IWfTask to)
+            public TaskObject(TaskInfo task, IWfTask taskExecuter)
             {
                 this.task = task;
-                this.taskExecuter = to;
+                this.taskExecuter = taskExecuter;
             }
         }
     }
